@@ -110,7 +110,7 @@ namespace AzureTest
             const int ERROR_OTHER_3RD_PARTY = 203;
             const int SUCCESSED = 0;
 
-            var connectionString = "endpoint=https://sample-lab.example/;accesskey=YOUR_ACCESS_KEY";
+            var connectionString = Environment.GetEnvironmentVariable("COMMUNICATION_SERVICES_CONNECTION_STRING") ?? "endpoint=https://sample-lab.example/;accesskey=YOUR_ACCESS_KEY";
             var emailClient = new EmailClient(connectionString);
 
             //https://docs.microsoft.com/en-au/dotnet/api/azure.communication.email?view=azure-dotnet-preview
