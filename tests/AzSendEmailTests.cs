@@ -65,4 +65,18 @@ public class AzSendEmailTests : IDisposable
             Assert.Contains(part, sent);
         }
     }
+
+    [Fact]
+    public void AnswersMistakesWithTheirExitCodes()
+    {
+        string stubs = Path.GetFullPath(Path.Combine(AppContext.BaseDirectory, "../../../../stubs"));
+        Assert.Equal(101, Run("", stubs + ":").Code);
+        Assert.Equal(102, Run(Path.Combine(_dir, "none.txt")).Code);
+        Assert.Equal(104, Run(Message("Subject", "a@x.org")).Code);
+        var (code, output) = Run(Message("Subject", "", "c@z.org", "body"));
+        Assert.Equal(2, code);
+        Assert.Contains("Missing receiver!", output);
+        Assert.Equal(203, Run(Message("Subject", "nobody", "", "body")).Code);
+        Assert.Empty(Directory.GetFiles(_outbox));
+    }
 }
