@@ -61,7 +61,7 @@ namespace AzureTest
                 { // 2nd line is the receiver list 
                     if (line.Length > 0)
                     {
-                        foreach (string toEmailAddress in line.Split(';'))
+                        foreach (string toEmailAddress in line.Split(';', StringSplitOptions.RemoveEmptyEntries | StringSplitOptions.TrimEntries))
                         {
                             Console.WriteLine(toEmailAddress);
                             EmailAddress toEmail = new EmailAddress(toEmailAddress);
@@ -73,7 +73,7 @@ namespace AzureTest
                 { // 3rd line is the cc list 
                     if (line.Length > 0)
                     {
-                        foreach (string ccEmailAddress in line.Split(';'))
+                        foreach (string ccEmailAddress in line.Split(';', StringSplitOptions.RemoveEmptyEntries | StringSplitOptions.TrimEntries))
                         {
                             Console.WriteLine(ccEmailAddress);
                             EmailAddress ccEmail = new EmailAddress(ccEmailAddress);

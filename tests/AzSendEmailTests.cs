@@ -56,11 +56,11 @@ public class AzSendEmailTests : IDisposable
     [Fact]
     public void SendsMessageIntoOutbox()
     {
-        var (code, output) = Run(Message("Greetings", "a@x.org;b@y.org", "c@z.org", "first line", "second line"));
+        var (code, output) = Run(Message("Greetings", "a@x.org; b@y.org;", "c@z.org;", "first line", "second line"));
 
         Assert.Equal(0, code);
         string sent = File.ReadAllText(Path.Combine(_outbox, output.Split("MessageId = ")[1].Trim() + ".json"));
-        foreach (string part in new[] { "Greetings", "a@x.org", "b@y.org", "c@z.org", @"first line\nsecond line" })
+        foreach (string part in new[] { "Greetings", "a@x.org", "\"b@y.org\"", "c@z.org", @"first line\nsecond line" })
         {
             Assert.Contains(part, sent);
         }
