@@ -46,13 +46,10 @@ namespace AzureTest
             List<EmailAddress> ccAddressList = new List<EmailAddress>(10);
 
             int counter = 1;
-            string line;
 
             // Read the file line by line.  
-            foreach (string l in System.IO.File.ReadLines(filename))
+            foreach (string line in System.IO.File.ReadLines(filename))
             {
-                line = l;
-
                 if (counter == 1)
                 { // 1st line is the subject 
                     szSubject = line;
